@@ -472,9 +472,7 @@ namespace IncludeDotNet
             }
             else
             {
-                // A repeated key stores ToString(), so a bool set twice is written as
-                // "True"/"False" instead of "Yes"/"No"; it still reads back correctly.
-                rawDataStructure[actualSectionName][actualKeyName] = value.ToString();
+                rawDataStructure[actualSectionName][actualKeyName] = value;
             }
         }
 
@@ -516,11 +514,11 @@ namespace IncludeDotNet
                 if (nestedProperties.Any())
                 {
                     // iterate through class
-                    string className = keyNameReplacePattern.Replace(propertyInfo.Name, string.Empty);
+                    string className = NameInFile(propertyInfo);
 
                     foreach (PropertyInfo nestedPropertyInfo in nestedProperties)
                     {
-                        string nestedKeyName = keyNameReplacePattern.Replace(nestedPropertyInfo.Name, string.Empty);
+                        string nestedKeyName = NameInFile(nestedPropertyInfo);
                         // A null nested object throws instead of being created, so nested settings
                         // classes have to be initialised when declared.
                         object parentObject = propertyInfo.GetValue(configurationObject, null);
@@ -536,7 +534,7 @@ namespace IncludeDotNet
                 }
                 else
                 {
-                    string actualKeyName = keyNameReplacePattern.Replace(propertyInfo.Name, string.Empty);
+                    string actualKeyName = NameInFile(propertyInfo);
                     ParseProperty(configurationObject, propertyInfo, actualKeyName, actualSectionName, isReading);
                 }
             }
@@ -553,7 +551,7 @@ namespace IncludeDotNet
         private void ParseProperty(object configurationObject, PropertyInfo property, string actualKeyName, string actualSectionName, bool isReading)
         {
             // With no root section name set, the section is the declaring class's name.
-            actualSectionName = string.IsNullOrEmpty(actualSectionName) ? property.ReflectedType.Name : actualSectionName;
+            actualSectionName = string.IsNullOrEmpty(actualSectionName) ? NameInFile(property.ReflectedType) : actualSectionName;
             if (isReading)
             {
                 TypeConverter converter = TypeDescriptor.GetConverter(property.PropertyType);
@@ -579,6 +577,16 @@ namespace IncludeDotNet
                     this.SetParameter(actualSectionName, actualKeyName, value);
                 }
             }
+        }
+
+        /// <summary>
+        /// Gets the name of a property or class in the .ini file: the <see cref="NameInIniFile"/> name where it carries one, else its own name.
+        /// </summary>
+        /// <param name="member">The property or class.</param>
+        /// <returns>The name, passed through the key name replace pattern.</returns>
+        private string NameInFile(MemberInfo member)
+        {
+            return keyNameReplacePattern.Replace(member.GetCustomAttribute<NameInIniFile>()?.Name ?? member.Name, string.Empty);
         }
 
         /// <summary>

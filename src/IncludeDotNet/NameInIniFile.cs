@@ -14,8 +14,6 @@ namespace IncludeDotNet
         /// <param name="name">The name.</param>
         public NameInIniFile(string name)
         {
-            // Only stored here; nothing in IniFile reads this attribute, so names still come from
-            // the property and class names.
             Name = name;
         }
 
