@@ -25,6 +25,17 @@ namespace IncludeDotNet.Tests
         public string Name { get; set; } = "a.log";
     }
 
+    /// <summary>A settings class that names its sections and keys.</summary>
+    [NameInIniFile("Watch Dog")]
+    public class NamedSettings
+    {
+        [NameInIniFile("Sample Mode")]
+        public UpdateMode Mode { get; set; } = UpdateMode.None;
+
+        [NameInIniFile("Logging")]
+        public LogSettings Log { get; set; } = new LogSettings();
+    }
+
     /// <summary>Tests of the jobs of <see cref="IniFile"/>, each on files in a temporary folder.</summary>
     public class IniFileTests : IDisposable
     {
@@ -89,9 +100,11 @@ namespace IncludeDotNet.Tests
             Assert.Contains("is missing or unreadable", Assert.Throws<InvalidOperationException>(() => iniFile.GetParameter("Main", "Count", 0, true)).Message);
 
             iniFile.SetParameter("Main", "Count", 4);
+            iniFile.SetParameter("Main", "My Flag!", false);
             iniFile.SetParameter("Main", "My Flag!", true);
             iniFile.SetParameter("Main", "Mode", UpdateMode.None);
             iniFile.Write();
+            Assert.Contains("MyFlag = Yes\n", File.ReadAllText(FilePath));
             iniFile.Read();
 
             Assert.Equal(new[] { "Main" }, iniFile.GetSections());
@@ -116,6 +129,24 @@ namespace IncludeDotNet.Tests
             Dictionary<string, string> section = new IniFile(FilePath).ParseSection("main");
 #pragma warning restore CS0618
             Assert.Equal(new Dictionary<string, string> { ["Key"] = "value one" }, section);
+        }
+
+        [Fact]
+        public void NamesKeysAndSections()
+        {
+            new IniFile(FilePath).Write(new NamedSettings { Mode = UpdateMode.Auto, Log = { Name = "b.log" } });
+            Assert.Equal("[WatchDog]\nSampleMode = Auto\n\n[Logging]\nName = b.log\n", File.ReadAllText(FilePath));
+            NamedSettings settings = new NamedSettings();
+            new IniFile(FilePath).Read(settings);
+            Assert.Equal(UpdateMode.Auto, settings.Mode);
+            Assert.Equal("b.log", settings.Log.Name);
+
+            IniFile spaced = new IniFile(FilePath);
+            spaced.SetKeyNameReplacePattern("[^a-zA-Z ]");
+            spaced.Write(new NamedSettings { Mode = UpdateMode.FixedValue });
+            Assert.StartsWith("[Watch Dog]\nSample Mode = FixedValue\n", File.ReadAllText(FilePath));
+            spaced.Read(settings);
+            Assert.Equal(UpdateMode.FixedValue, settings.Mode);
         }
     }
 }
