@@ -550,7 +550,7 @@ namespace IncludeDotNet
         /// <param name="isReading">if set to <c>true</c> [is reading].</param>
         private void ParseProperty(object configurationObject, PropertyInfo property, string actualKeyName, string actualSectionName, bool isReading)
         {
-            // With no root section name set, the section is the declaring class's name.
+            // With no root section name set, the section is the declaring class's name in the file.
             actualSectionName = string.IsNullOrEmpty(actualSectionName) ? NameInFile(property.ReflectedType) : actualSectionName;
             if (isReading)
             {
