@@ -327,9 +327,10 @@ namespace IncludeDotNet
                     {
                         string keyName = keyNameReplacePattern.Replace(subValue.Key, string.Empty);
                         // Booleans are written as "Yes"/"No", which the true pattern reads back as
-                        // true and false respectively.
+                        // true and false respectively; other values in the invariant culture that
+                        // reading parses.
                         object valueValue = subValue.Value.GetType() == typeof(bool) ? ((bool)subValue.Value ? "Yes" : "No") : subValue.Value;
-                        stream.WriteLine($"{keyName} = {valueValue}");
+                        stream.WriteLine(FormattableString.Invariant($"{keyName} = {valueValue}"));
                     }
                 }
             }
@@ -412,7 +413,7 @@ namespace IncludeDotNet
                     string valueAsString = rawDataStructure[replacedSectionName][replacedKeyName].ToString();
                     // Any value starting with Y, T, J or 1 (either case) is true, and anything
                     // else, even "on", is false.
-                    if (typeof(T) == typeof(bool) || typeof(T).BaseType == typeof(bool))
+                    if (typeof(T) == typeof(bool) || typeof(T) == typeof(bool?) || typeof(T).BaseType == typeof(bool))
                     {
                         return (T)(object)booleanMatchBooleanTrueValue.IsMatch(valueAsString);
                     }
@@ -425,10 +426,8 @@ namespace IncludeDotNet
 
                     if (typeConverter != null)
                     {
-                        // ConvertFromString uses the current culture, unlike
-                        // ConvertFromInvariantString used for object properties, so "1.5" may
-                        // parse differently.
-                        return (T)typeConverter.ConvertFromString(valueAsString);
+                        // The invariant culture, as for object properties and as Write formats.
+                        return (T)typeConverter.ConvertFromInvariantString(valueAsString);
                     }
                 }
             }
@@ -556,7 +555,8 @@ namespace IncludeDotNet
             {
                 TypeConverter converter = TypeDescriptor.GetConverter(property.PropertyType);
 
-                if (converter != null)
+                // A property with no setter, such as a computed one, is written but not read back.
+                if (converter != null && property.CanWrite)
                 {
                     // Keys missing from memory leave the property unchanged, so its declared
                     // initial value remains.
@@ -600,7 +600,7 @@ namespace IncludeDotNet
         {
             try
             {
-                if (property.PropertyType == typeof(bool))
+                if (property.PropertyType == typeof(bool) || property.PropertyType == typeof(bool?))
                 {
                     // The same true pattern as GetParameter, so "No" and "0" become false.
                     property.SetValue(configurationObject, booleanMatchBooleanTrueValue.IsMatch(valueAsString), null);
@@ -618,8 +618,8 @@ namespace IncludeDotNet
             catch (Exception e)
             {
                 _ = e;
-                // Any conversion failure sets the property to null; for a value-type property that
-                // SetValue throws, and the exception reaches the caller.
+                // Any conversion failure sets the property to null, or a value-type property to its
+                // default.
                 property.SetValue(configurationObject, null, null);
             }
         }

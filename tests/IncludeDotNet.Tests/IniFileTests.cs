@@ -2,6 +2,7 @@ namespace IncludeDotNet.Tests
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.IO;
     using System.Reflection;
     using PriorityWatchDog;
@@ -15,6 +16,12 @@ namespace IncludeDotNet.Tests
         public bool Enabled { get; set; } = true;
 
         public UpdateMode Mode { get; set; } = UpdateMode.FixedValue;
+
+        public double Rate { get; set; } = 1.5;
+
+        public bool? Paused { get; set; }
+
+        public int Twice => Count * 2;
 
         public LogSettings Log { get; set; } = new LogSettings();
     }
@@ -45,6 +52,15 @@ namespace IncludeDotNet.Tests
 
         private string FilePath => Path.Combine(folder, "settings.ini");
 
+        /// <summary>Sets a current culture that writes decimals with a comma, as many systems do.</summary>
+        private static void UseDecimalComma()
+        {
+            CultureInfo culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            culture.NumberFormat.NumberDecimalSeparator = ",";
+            culture.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = culture;
+        }
+
         [Fact]
         public void FindsTheIniFile()
         {
@@ -59,8 +75,9 @@ namespace IncludeDotNet.Tests
         [Fact]
         public void SavesASettingsObject()
         {
+            UseDecimalComma();
             new IniFile(FilePath).Write(new WatchSettings());
-            Assert.Equal("[WatchSettings]\nCount = 3\nEnabled = Yes\nMode = FixedValue\n\n[Log]\nName = a.log\n", File.ReadAllText(FilePath));
+            Assert.Equal("[WatchSettings]\nCount = 3\nEnabled = Yes\nMode = FixedValue\nRate = 1.5\nTwice = 6\n\n[Log]\nName = a.log\n", File.ReadAllText(FilePath));
 
             InvalidOperationException nullNested = Assert.Throws<InvalidOperationException>(() => new IniFile(FilePath).Write(new WatchSettings { Log = null }));
             Assert.StartsWith("Uninitialized properties cannot be populated with values. Please add \"Log { get; set; } = new Log();\"", nullNested.Message);
@@ -72,7 +89,7 @@ namespace IncludeDotNet.Tests
         [Fact]
         public void LoadsASettingsObject()
         {
-            File.WriteAllText(FilePath, "[WatchSettings]\r\n# Count = 9\nEnabled = no\nMode = auto\n\n[Log]\nName =  b=c.log \n");
+            File.WriteAllText(FilePath, "[WatchSettings]\r\n# Count = 9\nEnabled = no\nMode = auto\nPaused = yes\nTwice = 9\n\n[Log]\nName =  b=c.log \n");
             WatchSettings settings = new WatchSettings { Count = 7 };
             IniFile iniFile = new IniFile(FilePath);
             iniFile.Read(settings);
@@ -80,6 +97,7 @@ namespace IncludeDotNet.Tests
             Assert.Equal(7, settings.Count);
             Assert.False(settings.Enabled);
             Assert.Equal(UpdateMode.Auto, settings.Mode);
+            Assert.True(settings.Paused);
             Assert.Equal("b=c.log", settings.Log.Name);
             Assert.Empty(iniFile.GetSections());
 
@@ -96,6 +114,7 @@ namespace IncludeDotNet.Tests
         [Fact]
         public void ReadsAndChangesSingleValues()
         {
+            UseDecimalComma();
             IniFile iniFile = new IniFile(FilePath);
             Assert.Contains("is missing or unreadable", Assert.Throws<InvalidOperationException>(() => iniFile.GetParameter("Main", "Count", 0, true)).Message);
 
@@ -103,6 +122,7 @@ namespace IncludeDotNet.Tests
             iniFile.SetParameter("Main", "My Flag!", false);
             iniFile.SetParameter("Main", "My Flag!", true);
             iniFile.SetParameter("Main", "Mode", UpdateMode.None);
+            iniFile.SetParameter("Main", "Rate", 1.5);
             iniFile.Write();
             Assert.Contains("MyFlag = Yes\n", File.ReadAllText(FilePath));
             iniFile.Read();
@@ -110,6 +130,8 @@ namespace IncludeDotNet.Tests
             Assert.Equal(new[] { "Main" }, iniFile.GetSections());
             Assert.Equal(4, iniFile.GetParameter("Main", "Count", 0, true));
             Assert.True(iniFile.GetParameter("main", "MyFlag", false, false));
+            Assert.True(iniFile.GetParameter<bool?>("Main", "MyFlag", null, true));
+            Assert.Equal(1.5, iniFile.GetParameter("Main", "Rate", 0.0, true));
             Assert.Equal(UpdateMode.None, iniFile.GetParameter("Main", "Mode", UpdateMode.Auto, true));
             Assert.Equal(8, iniFile.GetParameter("Main", "Other", 8, false));
             Assert.Equal(8, iniFile.GetParameter("Other", "Count", 8, false));
