@@ -63,14 +63,15 @@ namespace IncludeDotNet
                 }
 
                 // With no entry assembly the name falls back to ".ini" alone, since the null
-                // location yields an empty file name.
+                // location yields an empty file name, and the application folder to the working
+                // folder.
                 string nameOfConfigurationFileInAppFolder = Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly()?.Location) + ".ini";
 
                 // Order is priority: the application folder first, then roaming, local and shared
                 // data folders, and the temp folder last.
                 List<string> possibleIniLocations = new List<string>
                 {
-                    Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly()?.Location), nameOfConfigurationFileInAppFolder),
+                    Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly()?.Location) ?? string.Empty, nameOfConfigurationFileInAppFolder),
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), nameOfConfigurationFileInAppFolder),
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), nameOfConfigurationFileInAppFolder),
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), nameOfConfigurationFileInAppFolder),
@@ -435,7 +436,7 @@ namespace IncludeDotNet
             {
                 _ = e;
                 // Only cast and argument errors fall back to the default; a FormatException from
-                // the converter, such as "abc" for an int, still reaches the caller.
+                // the converter, such as "abc" for a date, still reaches the caller.
                 return defaultValue;
             }
             catch (ArgumentException e)
