@@ -105,11 +105,10 @@ namespace IncludeDotNet
                         path = possibilityPath;
                         break;
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         // Any failure, such as denied access or a missing folder, just moves on to
                         // the next candidate.
-                        _ = e;
                         /*
                          * Not writable permissions for some reason. 
                          * This exception can be disregarded.
@@ -432,16 +431,14 @@ namespace IncludeDotNet
                     }
                 }
             }
-            catch (InvalidCastException e)
+            catch (InvalidCastException)
             {
-                _ = e;
                 // Only cast and argument errors fall back to the default; a FormatException from
                 // the converter, such as "abc" for a date, still reaches the caller.
                 return defaultValue;
             }
-            catch (ArgumentException e)
+            catch (ArgumentException)
             {
-                _ = e;
                 return defaultValue;
             }
 
@@ -616,9 +613,8 @@ namespace IncludeDotNet
                     property.SetValue(configurationObject, converter.ConvertFromInvariantString(valueAsString), null);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                _ = e;
                 // Any conversion failure sets the property to null, or a value-type property to its
                 // default.
                 property.SetValue(configurationObject, null, null);
