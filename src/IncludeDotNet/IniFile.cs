@@ -24,7 +24,7 @@ namespace IncludeDotNet
         /// <summary>
         /// A regular expression matching values that should be interpreted as a "true" value.
         /// </summary>
-        private readonly Regex booleanMatchBooleanTrueValue = new Regex(@"^[YyTtJj1]");
+        private readonly Regex booleanTrueValuePattern = new Regex(@"^[YyTtJj1]");
 
         /// <summary>
         /// Where the file is stored on disk.
@@ -80,11 +80,11 @@ namespace IncludeDotNet
 
                 // An existing file anywhere in the list wins over a writable but empty earlier
                 // location, so settings saved to a fallback folder are found again.
-                foreach (string possibilityPath in possibleIniLocations)
+                foreach (string possibleIniLocation in possibleIniLocations)
                 {
-                    if (File.Exists(possibilityPath))
+                    if (File.Exists(possibleIniLocation))
                     {
-                        path = possibilityPath;
+                        path = possibleIniLocation;
                         break;
                     }
                 }
@@ -96,13 +96,13 @@ namespace IncludeDotNet
 
                 // Writability is probed by creating and deleting an empty file; the first location
                 // where both succeed is kept, and no file is left behind.
-                foreach (string possibilityPath in possibleIniLocations)
+                foreach (string possibleIniLocation in possibleIniLocations)
                 {
                     try
                     {
-                        File.Create(possibilityPath).Close();
-                        File.Delete(possibilityPath);
-                        path = possibilityPath;
+                        File.Create(possibleIniLocation).Close();
+                        File.Delete(possibleIniLocation);
+                        path = possibleIniLocation;
                         break;
                     }
                     catch (Exception)
@@ -311,7 +311,7 @@ namespace IncludeDotNet
                 throw new InvalidOperationException("No configuration data exists in memory.");
             }
 
-            string rowIndex = string.Empty;
+            string sectionSeparator = string.Empty;
 
             // UTF-8 without a byte order mark and "\n" line endings; append false replaces the
             // whole file.
@@ -319,9 +319,9 @@ namespace IncludeDotNet
             {
                 foreach (KeyValuePair<string, IDictionary<string, object>> rootValue in rawDataStructure)
                 {
-                    stream.WriteLine(rowIndex + "[" + rootValue.Key + "]");
+                    stream.WriteLine(sectionSeparator + "[" + rootValue.Key + "]");
                     // From the second section on, a blank line goes before each header.
-                    rowIndex = stream.NewLine;
+                    sectionSeparator = stream.NewLine;
 
                     foreach (KeyValuePair<string, object> subValue in rawDataStructure[rootValue.Key])
                     {
@@ -329,8 +329,8 @@ namespace IncludeDotNet
                         // Booleans are written as "Yes"/"No", which the true pattern reads back as
                         // true and false respectively; other values in the invariant culture that
                         // reading parses.
-                        object valueValue = subValue.Value.GetType() == typeof(bool) ? ((bool)subValue.Value ? "Yes" : "No") : subValue.Value;
-                        stream.WriteLine(FormattableString.Invariant($"{keyName} = {valueValue}"));
+                        object value = subValue.Value.GetType() == typeof(bool) ? ((bool)subValue.Value ? "Yes" : "No") : subValue.Value;
+                        stream.WriteLine(FormattableString.Invariant($"{keyName} = {value}"));
                     }
                 }
             }
@@ -415,7 +415,7 @@ namespace IncludeDotNet
                     // else, even "on", is false.
                     if (typeof(T) == typeof(bool) || typeof(T) == typeof(bool?) || typeof(T).BaseType == typeof(bool))
                     {
-                        return (T)(object)booleanMatchBooleanTrueValue.IsMatch(valueAsString);
+                        return (T)(object)booleanTrueValuePattern.IsMatch(valueAsString);
                     }
                     else if (typeof(T) == typeof(Enum) || typeof(T).BaseType == typeof(Enum))
                     {
@@ -601,7 +601,7 @@ namespace IncludeDotNet
                 if (property.PropertyType == typeof(bool) || property.PropertyType == typeof(bool?))
                 {
                     // The same true pattern as GetParameter, so "No" and "0" become false.
-                    property.SetValue(configurationObject, booleanMatchBooleanTrueValue.IsMatch(valueAsString), null);
+                    property.SetValue(configurationObject, booleanTrueValuePattern.IsMatch(valueAsString), null);
                 }
                 else if (property.PropertyType == typeof(Enum) || property.PropertyType.BaseType == typeof(Enum))
                 {
